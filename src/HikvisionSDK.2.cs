@@ -5,18 +5,11 @@ using System.Windows;
 
 namespace HikvisionDVRViewer
 {
-    public static class HikvisionSDK
+    public static partial class HikvisionSDK
     {
         // ========== SABİTLER ==========
 
         // Oynatma kontrol kodları
-        public const uint NET_DVR_PLAYSTART = 1u;
-        public const uint NET_DVR_PLAYSTOP = 2u;
-        public const uint NET_DVR_PLAYPAUSE = 3u;
-        public const uint NET_DVR_PLAYRESTART = 4u;
-        public const uint NET_DVR_PLAYFAST = 5u;
-        public const uint NET_DVR_PLAYSLOW = 6u;
-        public const uint NET_DVR_PLAYNORMAL = 7u;
         public const uint NET_DVR_PLAYFRAME = 8u;
         public const uint NET_DVR_PLAYSTARTAUDIO = 9u;
         public const uint NET_DVR_PLAYSTOPAUDIO = 10u;
@@ -51,84 +44,12 @@ namespace HikvisionDVRViewer
             }
         }
 
-        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Ansi)]
-        public struct NET_DVR_DEVICEINFO_V30
-        {
-            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 48)]
-            public byte[] sSerialNumber;
-            public byte byAlarmInPortNum;
-            public byte byAlarmOutPortNum;
-            public byte byDiskNum;
-            public byte byDVRType;
-            public byte byChanNum;
-            public byte byStartChan;
-            public byte byAudioChanNum;
-            public byte byIPChanNum;
-            public byte byZeroChanNum;
-            public byte byMainProto;
-            public byte bySubProto;
-            public byte bySupport;
-            public byte bySupport1;
-            public byte bySupport2;
-            public ushort wDevType;
-            public byte bySupport3;
-            public byte byMultiStreamProto;
-            public byte byStartDChan;
-            public byte byStartDTalkChan;
-            public byte byHighDChanNum;
-            public byte bySupport4;
-            public byte byLanguageType;
-        }
-
-        [StructLayout(LayoutKind.Sequential)]
-        public struct NET_DVR_FILECOND
-        {
-            public int lChannel;
-            public uint dwFileType;
-            public uint dwIsLocked;
-            public uint dwUseCardNo;
-            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 32)]
-            public byte[] sCardNumber;
-            public NET_DVR_TIME struStartTime;
-            public NET_DVR_TIME struStopTime;
-        }
-
-        [StructLayout(LayoutKind.Sequential)]
-        public struct NET_DVR_FINDDATA_V30
-        {
-            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 100)]
-            public string sFileName;
-            public NET_DVR_TIME struStartTime;
-            public NET_DVR_TIME struStopTime;
-            public uint dwFileSize;
-            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 32)]
-            public byte[] sCardNum;
-            public byte byLocked;
-            public byte byFileType;
-            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 2)]
-            public byte[] byRes;
-        }
-
         [StructLayout(LayoutKind.Sequential)]
         public struct NET_DVR_LOCAL_SDK_PATH
         {
             [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 256)]
             public string sPath;
             public int bLoad;
-        }
-
-        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Ansi)]
-        public struct NET_DVR_PREVIEWINFO
-        {
-            public int lChannel;        // Kanal numarası
-            public uint dwStreamType;    // Stream tipi (0=Ana, 1=Alt, 2=3, 3=4)
-            public uint dwLinkMode;      // Link modu
-            public IntPtr hPlayWnd;      // Pencere handle (PictureBox)
-            public uint bBlocked;        // Bloke modu
-            public uint bPassbackRecord; // Geri kayıt
-            public byte byPreviewMode;   // Önizleme modu
-            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 216)]
-            public byte[] byRes;
         }
 
         // ========== CALLBACK ==========
@@ -141,10 +62,6 @@ namespace HikvisionDVRViewer
             IntPtr pUser);
 
         // ========== SDK FONKSİYONLARI ==========
-
-        // SDK Başlatma
-        [DllImport("HCNetSDK.dll", EntryPoint = "NET_DVR_Init")]
-        public static extern bool NET_DVR_Init();
 
         // SDK Path
         public enum NET_SDK_INIT_CFG_TYPE : int
@@ -176,74 +93,6 @@ namespace HikvisionDVRViewer
                 Marshal.FreeHGlobal(ptr);
             }
         }
-
-        // SDK Temizleme
-        [DllImport("HCNetSDK.dll", EntryPoint = "NET_DVR_Cleanup")]
-        public static extern bool NET_DVR_Cleanup();
-
-        // Hata Kodu Al
-        [DllImport("HCNetSDK.dll", EntryPoint = "NET_DVR_GetLastError")]
-        public static extern uint NET_DVR_GetLastError();
-
-        // CİHAZA GİRİŞ
-        [DllImport("HCNetSDK.dll", EntryPoint = "NET_DVR_Login_V30", CharSet = CharSet.Ansi)]
-        public static extern int NET_DVR_Login_V30(
-            string sDVRIP,
-            int wDVRPort,
-            string sUserName,
-            string sPassword,
-            ref NET_DVR_DEVICEINFO_V30 lpDeviceInfo);
-
-        // ÇIKIŞ
-        [DllImport("HCNetSDK.dll", EntryPoint = "NET_DVR_Logout")]
-        public static extern bool NET_DVR_Logout(int lUserID);
-
-        // GERÇEK ZAMANLI İZLEME (V40 - EN GÜNCEL)
-        [DllImport("HCNetSDK.dll", EntryPoint = "NET_DVR_RealPlay_V40")]
-        public static extern int NET_DVR_RealPlay_V40(
-            int lUserID,
-            ref NET_DVR_PREVIEWINFO lpPreviewInfo,
-            RealDataCallBack_V30 fRealDataCallBack_V30,
-            IntPtr pUser);
-
-        // İZLEMEYİ DURDURMA
-        [DllImport("HCNetSDK.dll", EntryPoint = "NET_DVR_StopRealPlay")]
-        public static extern bool NET_DVR_StopRealPlay(int lRealHandle);
-
-        // KAYIT DOSYASI ARAMA
-        [DllImport("HCNetSDK.dll", EntryPoint = "NET_DVR_FindFile_V30")]
-        public static extern int NET_DVR_FindFile_V30(
-            int lUserID,
-            ref NET_DVR_FILECOND pFindCond);
-
-        [DllImport("HCNetSDK.dll", EntryPoint = "NET_DVR_FindNextFile_V30")]
-        public static extern int NET_DVR_FindNextFile_V30(
-            int lFindHandle,
-            out NET_DVR_FINDDATA_V30 lpFindData);
-
-        [DllImport("HCNetSDK.dll", EntryPoint = "NET_DVR_FindClose_V30")]
-        public static extern bool NET_DVR_FindClose_V30(int lFindHandle);
-
-        // ZAMANA GÖRE OYNATMA
-        [DllImport("HCNetSDK.dll", EntryPoint = "NET_DVR_PlayBackByTime")]
-        public static extern int NET_DVR_PlayBackByTime(
-            int lUserID,
-            int lChannel,
-            ref NET_DVR_TIME lpStartTime,
-            ref NET_DVR_TIME lpStopTime,
-            IntPtr hWnd);
-
-        // OYNATMAYI DURDURMA
-        [DllImport("HCNetSDK.dll", EntryPoint = "NET_DVR_StopPlayBack")]
-        public static extern bool NET_DVR_StopPlayBack(int lPlayHandle);
-
-        // OYNATMA KONTROLÜ
-        [DllImport("HCNetSDK.dll", EntryPoint = "NET_DVR_PlayBackControl")]
-        public static extern bool NET_DVR_PlayBackControl(
-            int lPlayHandle,
-            uint dwControlCode,
-            uint dwInValue,
-            out uint lpOutValue);
 
         // ========== HATA MESAJLARI ==========
 

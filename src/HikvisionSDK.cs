@@ -6,7 +6,7 @@ namespace HikvisionDVRViewer
     /// <summary>
     /// Hikvision SDK P/Invoke tanımlamaları
     /// </summary>
-    public static class HikvisionSDK
+    public static partial class HikvisionSDK
     {
         // Sabit tanımlamalar
         public const int MAX_FILE_NAME_LEN = 100;
@@ -42,12 +42,6 @@ namespace HikvisionDVRViewer
 
         [DllImport("HCNetSDK.dll")]
         public static extern bool NET_DVR_Cleanup();
-
-        /// <summary>
-        /// This sets the component folder; the manager calls it before NET_DVR_Init.
-        /// </summary>
-        [DllImport("HCNetSDK.dll", CharSet = CharSet.Ansi)]
-        public static extern bool NET_DVR_SetSDKInitCfg(string path);
 
         // Login/Logout
         [DllImport("HCNetSDK.dll", CharSet = CharSet.Ansi)]
@@ -112,29 +106,6 @@ namespace HikvisionDVRViewer
 
         [DllImport("HCNetSDK.dll")]
         public static extern bool NET_DVR_FindClose_V30(int lFindHandle);
-
-        /// <summary>
-        /// Hata kodu açıklamalarını döndürür
-        /// </summary>
-        public static string GetErrorMessage(uint errorCode)
-        {
-            // Codes 1 and 102 share the wrong-credentials text, and unlisted codes show the raw
-            // number.
-            return errorCode switch
-            {
-                1 => "Kullanıcı adı veya şifre hatalı.",
-                2 => "Kullanıcı yetkisi yetersiz.",
-                3 => "SDK başlatılmamış.",
-                4 => "Bağlantı zaman aşımı.",
-                5 => "Cihaza bağlanılamıyor. IP veya portu kontrol edin.",
-                6 => "Ağ hatası.",
-                7 => "Maksimum bağlantı sayısına ulaşıldı.",
-                8 => "Cihaz SDK versiyonu uyumsuz.",
-                9 => "Login timeout",
-                102 => "Kullanıcı adı veya şifre hatalı.",
-                _ => $"SDK hatası (Kod: {errorCode})"
-            };
-        }
 
         // Structures
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Ansi)]
@@ -202,17 +173,6 @@ namespace HikvisionDVRViewer
             /// </summary>
             [MarshalAs(UnmanagedType.ByValArray, SizeConst = 215)]
             public byte[] byRes;
-        }
-
-        [StructLayout(LayoutKind.Sequential)]
-        public struct NET_DVR_TIME
-        {
-            public uint dwYear;
-            public uint dwMonth;
-            public uint dwDay;
-            public uint dwHour;
-            public uint dwMinute;
-            public uint dwSecond;
         }
 
         [StructLayout(LayoutKind.Sequential)]

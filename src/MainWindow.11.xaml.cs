@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using HVCamera;
 using OpenCvSharp;
 using OpenCvSharp.Extensions;
 using Point = System.Drawing.Point;
@@ -237,6 +236,9 @@ namespace HikvisionDVRViewer
 
             while (!token.IsCancellationRequested)
             {
+                // Grid yeniden kurulurken yakalama ve tespit yapılmaz
+                if (DvrYoloBridge.IsGlobalPaused) { Thread.Sleep(INFERENCE_INTERVAL_MS); continue; }
+
                 Bitmap bmp = null;
                 try
                 {

@@ -26,8 +26,6 @@ namespace HikvisionDVRViewer
     public partial class MainWindow : System.Windows.Window
     {
 
-        private bool _isMotionDetectionActive = false;
-
         #region Pagination Methods
         
         /// <summary>

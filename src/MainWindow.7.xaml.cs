@@ -366,4 +366,142 @@ public partial class MainWindow : Window
         };
         timelineCanvas.Children.Add(_timelineCursor);
     }
+
+    private void BtnOpenRtsp_Click(object sender, RoutedEventArgs e)
+    {
+        var rtspWindow = new RtspViewerWindow { Owner = this };
+        rtspWindow.Show();
+    }
+
+    private void BtnPlayPause_Click(object sender, RoutedEventArgs e)
+    {
+        if (!_isPlaybackActive)
+            return;
+
+        if (_isPlaying)
+        {
+            if (_dvrManager.PausePlayback())
+            {
+                _isPlaying = false;
+                btnPlayPause.Content = "▶ Devam";
+                lblStatus.Text = $"⏸ Duraklatıldı - Kanal {_currentPlaybackChannel}";
+            }
+        }
+        else if (_dvrManager.ResumePlayback())
+        {
+            _isPlaying = true;
+            btnPlayPause.Content = "⏸ Duraklat";
+            lblStatus.Text = $"▶️ Oynatılıyor - Kanal {_currentPlaybackChannel}";
+        }
+    }
+
+    private void BtnFastForward_Click(object sender, RoutedEventArgs e)
+    {
+        if (_isPlaybackActive && _dvrManager.FastForward())
+        {
+            _currentSpeed *= 2;
+            lblPlaySpeed.Text = $"Hız: x{_currentSpeed:0.##}";
+        }
+    }
+
+    /// <summary>
+    /// FastRewind geri sarmaz, hızı yarıya indirir.
+    /// </summary>
+    private void BtnSlowDown_Click(object sender, RoutedEventArgs e)
+    {
+        if (_isPlaybackActive && _dvrManager.FastRewind())
+        {
+            _currentSpeed /= 2;
+            lblPlaySpeed.Text = $"Hız: x{_currentSpeed:0.##}";
+        }
+    }
+
+    private void BtnNormalSpeed_Click(object sender, RoutedEventArgs e)
+    {
+        if (_isPlaybackActive && _dvrManager.PlayNormalSpeed())
+        {
+            _currentSpeed = 1;
+            lblPlaySpeed.Text = "Hız: x1";
+        }
+    }
+
+    /// <summary>
+    /// Zaman çizelgesinde basılı tutup sürükleme: oynatma duraklar, önizleme imleci fareyi izler.
+    /// </summary>
+    private void TimelineCanvas_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+    {
+        if (!_isPlaybackActive)
+            return;
+
+        _isDraggingTimeline = true;
+        _wasPlayingBeforeDrag = _isPlaying;
+        if (_isPlaying && _dvrManager.PausePlayback())
+            _isPlaying = false;
+
+        timelineCanvas.CaptureMouse();
+        UpdatePreviewCursor(e.GetPosition(timelineCanvas).X);
+    }
+
+    private void TimelineCanvas_MouseMove(object sender, MouseEventArgs e)
+    {
+        if (_isDraggingTimeline)
+            UpdatePreviewCursor(e.GetPosition(timelineCanvas).X);
+    }
+
+    /// <summary>
+    /// Bırakınca genişliğin yüzdesi kadar ileri/geri atlar ve sürükleme öncesi oynuyorsa devam eder.
+    /// </summary>
+    private void TimelineCanvas_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
+    {
+        if (!_isDraggingTimeline)
+            return;
+
+        _isDraggingTimeline = false;
+        timelineCanvas.ReleaseMouseCapture();
+
+        double width = timelineCanvas.ActualWidth;
+        if (width > 0)
+        {
+            double ratio = Math.Clamp(e.GetPosition(timelineCanvas).X / width, 0, 1);
+            if (_dvrManager.SetPlaybackPosition((int)Math.Round(ratio * 100)))
+            {
+                _currentPlaybackTime = _playbackStartTime + TimeSpan.FromTicks((long)((_playbackEndTime - _playbackStartTime).Ticks * ratio));
+                lblCurrentTime.Text = _currentPlaybackTime.ToString("HH:mm:ss");
+            }
+        }
+
+        if (_wasPlayingBeforeDrag && _dvrManager.ResumePlayback())
+            _isPlaying = true;
+
+        _previewCursor = null;
+        DrawTimeline();
+    }
+
+    private void UpdatePreviewCursor(double x)
+    {
+        double width = timelineCanvas.ActualWidth;
+        double height = timelineCanvas.ActualHeight;
+        if (width <= 0 || height <= 0)
+            return;
+
+        x = Math.Clamp(x, 0, width);
+        if (_previewCursor == null || !timelineCanvas.Children.Contains(_previewCursor))
+        {
+            _previewCursor = new System.Windows.Shapes.Line
+            {
+                Stroke = new System.Windows.Media.SolidColorBrush(
+                    System.Windows.Media.Color.FromRgb(33, 150, 243)),
+                StrokeThickness = 2
+            };
+            timelineCanvas.Children.Add(_previewCursor);
+        }
+
+        _previewCursor.X1 = x;
+        _previewCursor.X2 = x;
+        _previewCursor.Y1 = 0;
+        _previewCursor.Y2 = height - 25;
+
+        var previewTime = _playbackStartTime + TimeSpan.FromTicks((long)((_playbackEndTime - _playbackStartTime).Ticks * (x / width)));
+        lblCurrentTime.Text = previewTime.ToString("HH:mm:ss");
+    }
 }

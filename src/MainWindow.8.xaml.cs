@@ -23,9 +23,6 @@ using System.Xml.Linq;
 using LibVLCSharp.Shared;
 using Timer = System.Timers.Timer;
 
-// ✅ Core modüller
-using MelriFen.Core.Player;
-using HikvisionDVRViewer.HikIsapi;
 using static System.Linq.Enumerable;
 using static System.Convert;
 using static System.Environment;

@@ -250,6 +250,24 @@ namespace HikvisionDVRViewer
         }
 
         /// <summary>
+        /// Model dosyası varsa tek kare YOLO detektörünü kur (MultiCameraYoloDetector ile aynı ayarlar)
+        /// </summary>
+        private void InitializeYoloDetection()
+        {
+            try
+            {
+                if (!File.Exists(YOLO_MODEL_PATH)) return;
+
+                _yoloDetector = new YoloDetector(YOLO_MODEL_PATH, 0.65f, 0.5f, 640, new int[] { 0 });
+                _yoloDetector.OnAlarm += OnMotionDetected;
+            }
+            catch (Exception)
+            {
+                _yoloDetector = null;
+            }
+        }
+
+        /// <summary>
         /// DVR ayarlarını yükle ve üst barı güncelle
         /// </summary>
         private void LoadDvrSettings()
