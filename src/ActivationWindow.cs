@@ -23,7 +23,7 @@ namespace HikvisionDVRViewer
     /// </summary>
     public partial class ActivationWindow : Window
     {
-        private const string BackendUrl = "http://203.0.113.10:7285";
+        private static readonly string BackendUrl = BackendConfig.BaseUrl;
 
         private bool _isDemoMode = true;
         private int _selectedDays = 15;

@@ -18,10 +18,9 @@ namespace HikvisionDVRViewer
         public string Name { get; set; }
     }
     // ==================== MULTI-CAMERA YOLO DETECTOR (YENİDEN TASARLANMIŞ +HAREKET FİLTRESİ) ====================
-    public class MultiCameraYoloDetector : IDisposable
+    public partial class MultiCameraYoloDetector : IDisposable
     {
         #region Fields & Properties
-        public static int ActiveMobileStreams => _mobileStreamCount;
         public event Action<int, List<DetectionResult>> OnCameraAlarm;
         public event Action<GlobalTrackedObject> OnObjectCrossedCameras;
         // Sabitler
@@ -32,18 +31,6 @@ namespace HikvisionDVRViewer
         private const double MOTION_THRESHOLD_PERCENT = 0.8;
         private const int MOTION_FRAME_WIDTH = 320;
         private const int MOTION_FRAME_HEIGHT = 240;
-
-        // Mjpeg stream sayacı (aktif mobil canlı izleme)
-        private static int _mobileStreamCount = 0;
-        private static readonly object _streamCountLock = new object();
-        public static void IncrementMobileStreams()
-        {
-            lock (_streamCountLock) { _mobileStreamCount++; }
-        }
-        public static void DecrementMobileStreams()
-        {
-            lock (_streamCountLock) { if (_mobileStreamCount > 0) _mobileStreamCount--; }
-        }
 
         // Config
         private readonly string _ip;
@@ -103,7 +90,7 @@ namespace HikvisionDVRViewer
             _detector = new YoloDetector(_modelPath, 0.65f, 0.5f, 640, gpuDeviceIds);
 
             // Her şube için fotoğraf gönderici oluştur
-            _photoSender = new AlarmPhotoSender("http://203.0.113.10:7285");
+            _photoSender = new AlarmPhotoSender(BackendConfig.BaseUrl);
         }
         #endregion
 

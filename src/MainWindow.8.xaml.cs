@@ -648,7 +648,7 @@ namespace HikvisionDVRViewer
                 // The response status is not checked. A non-success reply and a thrown error are
                 // both dropped silently.
                 var response = await _httpClient.PostAsync(
-                    "http://203.0.113.10:7285/api/alarm",
+                    $"{API_BASE_URL}/api/alarm",
                     content
                 );
             }

@@ -28,7 +28,7 @@ namespace HikvisionDVRViewer
         {
             try
             {
-                string signalRUrl = "http://203.0.113.10:7285/alarmHub";
+                string signalRUrl = $"{API_BASE_URL}/alarmHub";
                 Console.WriteLine("🔵 SignalR bağlanılıyor...");
 
                 _signalRClient = new SignalRAlarmClient(signalRUrl);

@@ -100,7 +100,7 @@ namespace HikvisionDVRViewer
         private bool _licenceCancelled = false;  // Kullanıcı vazgeçti, üründe kal
         
         // API Base URL - Licence sistemi için
-        private const string API_BASE_URL = "http://203.0.113.10:7285";
+        private static readonly string API_BASE_URL = BackendConfig.BaseUrl;
         private DateTime _lastLicenseCheckDate = DateTime.MinValue;
         private readonly HttpClient _httpClient = new HttpClient();
 
