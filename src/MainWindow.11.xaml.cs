@@ -25,6 +25,8 @@ namespace HikvisionDVRViewer
         public event Action<GlobalTrackedObject> OnObjectCrossedCameras;
         // Sabitler
         private const int INFERENCE_INTERVAL_MS = 1000;
+        // Kameralar arası geçiş: başka kanalda en fazla bu kadar saniye önce görülen nesne aynı sayılır
+        private const double CROSS_CAMERA_WINDOW_SECONDS = 10;
 
         // Hareket Filtresi Sabitleri
         private const int MOTION_DIFF_THRESHOLD = 35;
@@ -66,6 +68,11 @@ namespace HikvisionDVRViewer
         // HAREKET FİLTRESİ: Önceki frame'ler (grayscale, resize edilmiş)
         private readonly Dictionary<int, OpenCvSharp.Mat> _prevGrayFrames = new Dictionary<int, OpenCvSharp.Mat>();
         private readonly object _motionLock = new object();
+
+        // KAMERALAR ARASI TAKİP: tüm kanalların ortak nesne listesi
+        private readonly List<GlobalTrackedObject> _globalObjects = new List<GlobalTrackedObject>();
+        private int _nextGlobalId = 1;
+        private readonly object _globalLock = new object();
         #endregion
 
         #region Constructor
@@ -277,7 +284,7 @@ namespace HikvisionDVRViewer
                 }
 
                 // Nesne takibi (benzerlik - IoU)
-                var trackedResults = AssignTracks(tracks, ref nextTrackId, detections, maxMissingFrames, iouThreshold);
+                var trackedResults = AssignTracks(channel, tracks, ref nextTrackId, detections, maxMissingFrames, iouThreshold);
 
                 // --- İLGİ BÖLGESİ (ROI) FİLTRESİ ---
                 if (trackedResults.Count > 0 && bmp != null)
@@ -432,7 +439,7 @@ namespace HikvisionDVRViewer
         }
 
         // Atama mantığı: her nesne ya mevcut trackId'ye atanır, ya da yeni trackId alır
-        private List<DetectionResult> AssignTracks(Dictionary<int, ChannelTrack> tracks, ref int nextTrackId, List<DetectionResult> detections, int maxMissingFrames, float iouThreshold)
+        private List<DetectionResult> AssignTracks(int channel, Dictionary<int, ChannelTrack> tracks, ref int nextTrackId, List<DetectionResult> detections, int maxMissingFrames, float iouThreshold)
         {
             // Tüm tracklerde MissingFrames artır
             foreach (var kv in tracks.ToList())
@@ -479,10 +486,54 @@ namespace HikvisionDVRViewer
                     tracks[newId] = new ChannelTrack { TrackId = newId, Box = box, Label = d.Label, MissingFrames = 0 };
                     d.TrackingId = newId;
                     tracked.Add(d);
+                    TrackAcrossCameras(channel, d.Label);
                 }
             }
 
             return tracked;
+        }
+
+        // Yeni track: başka kanalda az önce görülen aynı etiketli nesne buraya geçmiştir, yoksa yeni global nesne
+        private void TrackAcrossCameras(int channel, string label)
+        {
+            GlobalTrackedObject crossed = null;
+            DateTime now = DateTime.Now;
+            lock (_globalLock)
+            {
+                // Pencereyi aşan nesneler artık hiçbir kanalla eşleşemez
+                _globalObjects.RemoveAll(o => (now - o.LastSeenTime).TotalSeconds > CROSS_CAMERA_WINDOW_SECONDS);
+
+                crossed = _globalObjects
+                    .Where(o => o.LastSeenChannel != channel && string.Equals(o.Label, label, StringComparison.OrdinalIgnoreCase))
+                    .OrderByDescending(o => o.LastSeenTime)
+                    .FirstOrDefault();
+
+                if (crossed != null)
+                {
+                    crossed.LastSeenChannel = channel;
+                    crossed.LastSeenTime = now;
+                    crossed.CameraHistory.Add(channel);
+                }
+                else
+                {
+                    _globalObjects.Add(new GlobalTrackedObject
+                    {
+                        GlobalId = _nextGlobalId++,
+                        Label = label,
+                        FirstSeenChannel = channel,
+                        LastSeenChannel = channel,
+                        FirstSeenTime = now,
+                        LastSeenTime = now,
+                        CameraHistory = new List<int> { channel }
+                    });
+                }
+            }
+
+            // Olay kilit dışında: dinleyici (MessageBox) diğer kanalları bekletmesin
+            if (crossed != null)
+            {
+                OnObjectCrossedCameras?.Invoke(crossed);
+            }
         }
 
         private float IoUBox(RectangleF a, RectangleF b)
