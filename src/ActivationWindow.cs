@@ -348,7 +348,7 @@ namespace HikvisionDVRViewer
             VerifyButton.IsEnabled = CodeTextBox.Text.Length == 6;
         }
 
-        private static readonly string ActivationFilePath = Path.Combine(
+        internal static readonly string ActivationFilePath = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
             "SafeAlarmAI", "activation.json");
 

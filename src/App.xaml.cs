@@ -20,10 +20,10 @@ namespace HikvisionDVRViewer
         private const string PipeName = "MelriFen_BringToFront_Pipe";
         private System.Threading.CancellationTokenSource _pipeCts = null;
 
-        // ✅ PRODUCTION YOLU - AppData (%APPDATA%/MelriFen)
+        // ✅ PRODUCTION YOLU - AppData (%APPDATA%/SafeAlarmAI, DvrSettingsManager ile aynı klasör)
         private static readonly string AppDataFolder = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-            "MelriFen");
+            "SafeAlarmAI");
 
         private static readonly string AutoLoginFilePath = Path.Combine(AppDataFolder, "autologin.json");
         private static readonly string StartupLogPath = Path.Combine(AppDataFolder, "startup_log.txt");
@@ -535,7 +535,7 @@ namespace HikvisionDVRViewer
                             var signalRClient = signalRClientField.GetValue(mainWindow);
                             if (signalRClient != null)
                             {
-                                var stopMethod = signalRClient.GetType().GetMethod("StopAsync");
+                                var stopMethod = signalRClient.GetType().GetMethod("DisconnectAsync");
                                 if (stopMethod != null)
                                 {
                                     var stopTask = stopMethod.Invoke(signalRClient, null) as Task;

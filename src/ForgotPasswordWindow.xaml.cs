@@ -19,7 +19,7 @@ namespace HikvisionDVRViewer
         private string verifiedEmail = "";
         private bool isNewPasswordVisible = false;
         private bool isConfirmPasswordVisible = false;
-        private const string UsersFilePath = "users.json";
+        private static readonly string UsersFilePath = LoginWindow.UsersFilePath;
 
         // Email ayarları
         private const string SMTP_HOST = "smtp.gmail.com";
@@ -198,8 +198,7 @@ namespace HikvisionDVRViewer
 
             try
             {
-                string json = File.ReadAllText(UsersFilePath);
-                var userList = JsonSerializer.Deserialize<UserList>(json);
+                var userList = SecureJsonHelper.Load<UserList>(UsersFilePath);
 
                 if (userList?.Users != null)
                 {
@@ -222,8 +221,7 @@ namespace HikvisionDVRViewer
 
             try
             {
-                string json = File.ReadAllText(UsersFilePath);
-                var userList = JsonSerializer.Deserialize<UserList>(json);
+                var userList = SecureJsonHelper.Load<UserList>(UsersFilePath);
 
                 if (userList?.Users != null)
                 {
@@ -232,14 +230,7 @@ namespace HikvisionDVRViewer
                         if (user.Email.Equals(email, StringComparison.OrdinalIgnoreCase))
                         {
                             user.Password = newPassword;
-                            
-                            var options = new JsonSerializerOptions
-                            {
-                                WriteIndented = true
-                            };
-                            
-                            string updatedJson = JsonSerializer.Serialize(userList, options);
-                            File.WriteAllText(UsersFilePath, updatedJson);
+                            SecureJsonHelper.Save(UsersFilePath, userList);
                             return true;
                         }
                     }

@@ -11,7 +11,7 @@ namespace HikvisionDVRViewer
         // SafeAlarmAI verileri için özel güvenli klasör yolu
         private static readonly string AppDataFolder = System.IO.Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "SafeAlarmAI");
-        private static readonly string UsersFilePath = System.IO.Path.Combine(AppDataFolder, "users.json");
+        internal static readonly string UsersFilePath = System.IO.Path.Combine(AppDataFolder, "users.json");
 
         private bool isPasswordVisible = false;
 

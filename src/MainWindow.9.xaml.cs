@@ -442,10 +442,11 @@ namespace HikvisionDVRViewer
                 // ROI kaydı yoksa çık
                 if (RoiManager.GetAll().Count == 0) return;
 
-                // Tüm video container'larını gez ve ROI çiz
+                // Tüm hücreleri (Border > Grid > WindowsFormsHost) gez ve ROI çiz
                 foreach (var child in _mainVideoGrid.Children.Cast<UIElement>().ToList())
                 {
-                    if (child is System.Windows.Forms.Integration.WindowsFormsHost host && host.Tag is int ch)
+                    if (child is Border cell && cell.Child is Grid cellGrid &&
+                        cellGrid.Children.OfType<System.Windows.Forms.Integration.WindowsFormsHost>().FirstOrDefault() is { Tag: int ch } host)
                     {
                         List<Point> roiPoints = RoiManager.GetRoi(_currentStoreId, ch);
                         if (roiPoints == null || roiPoints.Count < 3) continue;
@@ -457,9 +458,9 @@ namespace HikvisionDVRViewer
                             IsHitTestVisible = false  // Mouse click'leri geçirir
                         };
 
-                        // Overlay'i host ile aynı grid hücresine yerleştir
-                        Grid.SetRow(overlay, Grid.GetRow(host));
-                        Grid.SetColumn(overlay, Grid.GetColumn(host));
+                        // Overlay'i host'un hücresiyle aynı satır ve sütuna yerleştir
+                        Grid.SetRow(overlay, Grid.GetRow(cell));
+                        Grid.SetColumn(overlay, Grid.GetColumn(cell));
                         _mainVideoGrid.Children.Add(overlay);
                         _roiOverlays[ch] = overlay;
 

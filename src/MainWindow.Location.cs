@@ -33,10 +33,7 @@ namespace HikvisionDVRViewer
                 {
                     // Best-effort delete inside an empty catch: a locked or read-only file leaves
                     // it in place, and the activation dialog still opens.
-                    string appDataPath = System.IO.Path.Combine(
-                        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-                        "MelriFen");
-                    string actFile = System.IO.Path.Combine(appDataPath, "activation.json");
+                    string actFile = ActivationWindow.ActivationFilePath;
                     if (System.IO.File.Exists(actFile))
                         System.IO.File.Delete(actFile);
                 }

@@ -82,7 +82,7 @@ namespace HikvisionDVRViewer
                 // zoom mode every cell maps to the zoomed channel.
                 int uiKey = i + 1;
 
-                WindowsFormsHost videoHost = new WindowsFormsHost();
+                WindowsFormsHost videoHost = new WindowsFormsHost { Tag = actualChannel };
                 System.Windows.Forms.Panel winFormsPanel = new System.Windows.Forms.Panel { BackColor = System.Drawing.Color.Black, Dock = System.Windows.Forms.DockStyle.Fill };
                 videoHost.Child = winFormsPanel;
                 _videoPanels[uiKey] = winFormsPanel;

@@ -15,7 +15,7 @@ namespace HikvisionDVRViewer
         private bool isPasswordVisible = false;
         private bool isPasswordConfirmVisible = false;
         private string captchaCode = "";
-        private const string UsersFilePath = "users.json";
+        private static readonly string UsersFilePath = LoginWindow.UsersFilePath;
         private string pendingEmail = "";
 
         // GMAIL AYARLARI
@@ -209,8 +209,7 @@ namespace HikvisionDVRViewer
 
             try
             {
-                string json = File.ReadAllText(UsersFilePath);
-                UserList? userList = JsonSerializer.Deserialize<UserList>(json);
+                UserList? userList = SecureJsonHelper.Load<UserList>(UsersFilePath);
 
                 if (userList?.Users != null)
                 {
@@ -317,8 +316,7 @@ namespace HikvisionDVRViewer
 
                 if (File.Exists(UsersFilePath))
                 {
-                    string json = File.ReadAllText(UsersFilePath);
-                    userList = JsonSerializer.Deserialize<UserList>(json) ?? new UserList();
+                    userList = SecureJsonHelper.Load<UserList>(UsersFilePath) ?? new UserList();
 
                     foreach (User user in userList.Users)
                     {
@@ -344,11 +342,7 @@ namespace HikvisionDVRViewer
 
                 userList.Users.Add(newUser);
 
-                string updatedJson = JsonSerializer.Serialize(userList, new JsonSerializerOptions
-                {
-                    WriteIndented = true
-                });
-                File.WriteAllText(UsersFilePath, updatedJson);
+                SecureJsonHelper.Save(UsersFilePath, userList);
 
                 return true;
             }
