@@ -7,7 +7,6 @@
  * Built by .ci/run as dhnetsdk.dll.so, the name .NET loads for DllImport("dhnetsdk.dll") on Linux.
  */
 #include "recorder.h"
-#include <stdint.h>
 
 typedef struct {
     char sSerialNumber[64];
@@ -16,7 +15,7 @@ typedef struct {
     uint8_t byRes[13];
 } NET_DEVICEINFO_Ex;
 
-typedef struct { uint32_t dwYear, dwMonth, dwDay, dwHour, dwMinute, dwSecond; } NET_TIME;
+typedef calendar_time NET_TIME;
 
 typedef struct {
     uint32_t ch;
@@ -47,24 +46,10 @@ static int session_of(int64_t login_id)
     return (g_initialized && i >= 0 && i < MAX_SLOTS && g_sessions[i].used) ? (int)i : -1;
 }
 
-static int channel_ok(int channel) { return channel >= 1 && channel <= recorder_channels(); }
-
 static playback_t *playback_of(int64_t handle)
 {
     int64_t i = handle - PLAYBACK_BASE;
     return (i >= 0 && i < MAX_SLOTS && g_playback[i].used) ? &g_playback[i] : NULL;
-}
-
-static time_t net_time(const NET_TIME *t)
-{
-    return to_time(t->dwYear, t->dwMonth, t->dwDay, t->dwHour, t->dwMinute, t->dwSecond);
-}
-
-static void set_net_time(NET_TIME *t, time_t value)
-{
-    unsigned f[6];
-    from_time(value, f);
-    t->dwYear = f[0]; t->dwMonth = f[1]; t->dwDay = f[2]; t->dwHour = f[3]; t->dwMinute = f[4]; t->dwSecond = f[5];
 }
 
 int CLIENT_Init(disconnect_cb on_disconnect, int64_t user)
@@ -124,7 +109,7 @@ int64_t CLIENT_RealPlayEx(int64_t login_id, int channel, void *window, int strea
 {
     (void)window; (void)stream_type;
     int s = session_of(login_id);
-    int i = (s >= 0 && channel_ok(channel)) ? FREE_SLOT(g_live) : -1;
+    int i = (s >= 0 && recorder_channel_ok(channel)) ? FREE_SLOT(g_live) : -1;
     if (i < 0) return fail(ERR_PARAMETER);
 
     g_live[i].used = 1;
@@ -146,11 +131,11 @@ int64_t CLIENT_PlayBackByTimeEx2(int64_t login_id, int channel, NET_TIME *start,
 {
     (void)window; (void)pos_callback; (void)pos_user; (void)data_callback; (void)data_user;
     int s = session_of(login_id);
-    if (s < 0 || !channel_ok(channel) || !start || !stop || net_time(start) >= net_time(stop)) return fail(ERR_PARAMETER);
+    if (s < 0 || !recorder_channel_ok(channel) || !start || !stop || time_of(start) >= time_of(stop)) return fail(ERR_PARAMETER);
     int i = FREE_SLOT(g_playback);
     if (i < 0) return fail(ERR_PARAMETER);
 
-    pb_open(&g_playback[i], s, channel, net_time(start), net_time(stop), 1);
+    pb_open(&g_playback[i], s, channel, time_of(start), time_of(stop), 1);
     return PLAYBACK_BASE + i;
 }
 
@@ -186,9 +171,9 @@ int CLIENT_GetPlayBackOsdTime(int64_t handle, NET_TIME *osd, NET_TIME *start, NE
 {
     playback_t *p = playback_of(handle);
     if (!p) return fail(ERR_PARAMETER);
-    if (osd) set_net_time(osd, p->start + (time_t)pb_played(p));
-    if (start) set_net_time(start, p->start);
-    if (end) set_net_time(end, p->stop);
+    if (osd) set_calendar(osd, p->start + (time_t)pb_played(p));
+    if (start) set_calendar(start, p->start);
+    if (end) set_calendar(end, p->stop);
     return 1;
 }
 
@@ -211,13 +196,13 @@ int64_t CLIENT_FindFile(int64_t login_id, int channel, unsigned file_type, NET_T
                         const char *card_id, int wait_ms)
 {
     (void)file_type; (void)card_id; (void)wait_ms;
-    int i = (session_of(login_id) >= 0 && channel_ok(channel) && start && end) ? FREE_SLOT(g_search) : -1;
+    int i = (session_of(login_id) >= 0 && recorder_channel_ok(channel) && start && end) ? FREE_SLOT(g_search) : -1;
     if (i < 0) return fail(ERR_PARAMETER);
 
     g_search[i].used = 1;
     g_search[i].channel = channel;
-    g_search[i].next = net_time(start);
-    g_search[i].stop = net_time(end);
+    g_search[i].next = time_of(start);
+    g_search[i].stop = time_of(end);
     return FIND_BASE + i;
 }
 
@@ -236,8 +221,8 @@ int CLIENT_FindNextFile(int64_t find_handle, NET_RECORDFILE_INFO *info)
     info->ch = (uint32_t)g_search[i].channel;
     memcpy(info->filename, name, sizeof name);
     info->size = size;
-    set_net_time(&info->starttime, from);
-    set_net_time(&info->endtime, to);
+    set_calendar(&info->starttime, from);
+    set_calendar(&info->endtime, to);
     return 1; /* DH_FILE_QUERY_SUCCESS */
 }
 

@@ -5,7 +5,6 @@
  * Built by .ci/run as HCNetSDK.dll.so, the name .NET loads for DllImport("HCNetSDK.dll") on Linux.
  */
 #include "recorder.h"
-#include <stdint.h>
 
 typedef struct {
     char sSerialNumber[48];
@@ -31,7 +30,7 @@ typedef struct {
     uint8_t byRes[215];
 } NET_DVR_PREVIEWINFO;
 
-typedef struct { uint32_t dwYear, dwMonth, dwDay, dwHour, dwMinute, dwSecond; } NET_DVR_TIME;
+typedef calendar_time NET_DVR_TIME;
 
 typedef struct {
     int32_t lChannel;
@@ -67,24 +66,10 @@ static int session_ok(int user_id)
     return g_initialized && user_id >= 0 && user_id < MAX_SLOTS && g_sessions[user_id].used;
 }
 
-static int channel_ok(int channel) { return channel >= 1 && channel <= recorder_channels(); }
-
 static playback_t *playback_of(int handle)
 {
     int i = handle - PLAYBACK_BASE;
     return (i >= 0 && i < MAX_SLOTS && g_playback[i].used) ? &g_playback[i] : NULL;
-}
-
-static time_t sdk_time(const NET_DVR_TIME *t)
-{
-    return to_time(t->dwYear, t->dwMonth, t->dwDay, t->dwHour, t->dwMinute, t->dwSecond);
-}
-
-static void set_sdk_time(NET_DVR_TIME *t, time_t value)
-{
-    unsigned f[6];
-    from_time(value, f);
-    t->dwYear = f[0]; t->dwMonth = f[1]; t->dwDay = f[2]; t->dwHour = f[3]; t->dwMinute = f[4]; t->dwSecond = f[5];
 }
 
 int NET_DVR_Init(void) { g_initialized = 1; return 1; }
@@ -132,7 +117,7 @@ int NET_DVR_RealPlay_V40(int user_id, NET_DVR_PREVIEWINFO *preview, void *callba
 {
     (void)callback; (void)user;
     if (!session_ok(user_id)) { fail(ERR_USERID); return -1; }
-    if (!preview || !channel_ok(preview->lChannel)) { fail(ERR_PARAMETER); return -1; }
+    if (!preview || !recorder_channel_ok(preview->lChannel)) { fail(ERR_PARAMETER); return -1; }
     int i = FREE_SLOT(g_live);
     if (i < 0) { fail(ERR_PARAMETER); return -1; }
 
@@ -154,12 +139,12 @@ int NET_DVR_PlayBackByTime(int user_id, int channel, NET_DVR_TIME *start, NET_DV
 {
     (void)window;
     if (!session_ok(user_id)) { fail(ERR_USERID); return -1; }
-    if (!channel_ok(channel) || !start || !stop || sdk_time(start) >= sdk_time(stop)) { fail(ERR_PARAMETER); return -1; }
+    if (!recorder_channel_ok(channel) || !start || !stop || time_of(start) >= time_of(stop)) { fail(ERR_PARAMETER); return -1; }
     int i = FREE_SLOT(g_playback);
     if (i < 0) { fail(ERR_PARAMETER); return -1; }
 
     /* The clock starts with NET_DVR_PLAYSTART. */
-    pb_open(&g_playback[i], user_id, channel, sdk_time(start), sdk_time(stop), 0);
+    pb_open(&g_playback[i], user_id, channel, time_of(start), time_of(stop), 0);
     return PLAYBACK_BASE + i;
 }
 
@@ -197,14 +182,14 @@ int NET_DVR_StopPlayBack(int handle)
 int NET_DVR_FindFile_V30(int user_id, NET_DVR_FILECOND *cond)
 {
     if (!session_ok(user_id)) { fail(ERR_USERID); return -1; }
-    if (!cond || !channel_ok(cond->lChannel)) { fail(ERR_PARAMETER); return -1; }
+    if (!cond || !recorder_channel_ok(cond->lChannel)) { fail(ERR_PARAMETER); return -1; }
     int i = FREE_SLOT(g_search);
     if (i < 0) { fail(ERR_PARAMETER); return -1; }
 
     g_search[i].used = 1;
     g_search[i].channel = cond->lChannel;
-    g_search[i].next = sdk_time(&cond->struStartTime);
-    g_search[i].stop = sdk_time(&cond->struStopTime);
+    g_search[i].next = time_of(&cond->struStartTime);
+    g_search[i].stop = time_of(&cond->struStopTime);
     return FIND_BASE + i;
 }
 
@@ -221,8 +206,8 @@ int NET_DVR_FindNextFile_V30(int find_handle, NET_DVR_FINDDATA_V30 *data)
 
     memset(data, 0, sizeof *data);
     memcpy(data->sFileName, name, sizeof name);
-    set_sdk_time(&data->struStartTime, from);
-    set_sdk_time(&data->struStopTime, to);
+    set_calendar(&data->struStartTime, from);
+    set_calendar(&data->struStopTime, to);
     data->dwFileSize = size;
     return 1000; /* NET_DVR_FILE_SUCCESS */
 }

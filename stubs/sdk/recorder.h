@@ -12,6 +12,7 @@
 #define RECORDER_H
 
 #define _DEFAULT_SOURCE
+#include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
@@ -39,28 +40,33 @@ static int recorder_channels(void)
     return n > 0 ? n : 16;
 }
 
-static time_t to_time(unsigned year, unsigned month, unsigned day, unsigned hour, unsigned minute, unsigned second)
+static int recorder_channel_ok(int channel) { return channel >= 1 && channel <= recorder_channels(); }
+
+/* Both SDKs pass times as six 32-bit calendar fields in this order (NET_DVR_TIME, NET_TIME). */
+typedef struct { uint32_t dwYear, dwMonth, dwDay, dwHour, dwMinute, dwSecond; } calendar_time;
+
+static time_t time_of(const calendar_time *t)
 {
     struct tm tm = {0};
-    tm.tm_year = (int)year - 1900;
-    tm.tm_mon = (int)month - 1;
-    tm.tm_mday = (int)day;
-    tm.tm_hour = (int)hour;
-    tm.tm_min = (int)minute;
-    tm.tm_sec = (int)second;
+    tm.tm_year = (int)t->dwYear - 1900;
+    tm.tm_mon = (int)t->dwMonth - 1;
+    tm.tm_mday = (int)t->dwDay;
+    tm.tm_hour = (int)t->dwHour;
+    tm.tm_min = (int)t->dwMinute;
+    tm.tm_sec = (int)t->dwSecond;
     return timegm(&tm);
 }
 
-static void from_time(time_t t, unsigned f[6])
+static void set_calendar(calendar_time *t, time_t value)
 {
     struct tm tm;
-    gmtime_r(&t, &tm);
-    f[0] = (unsigned)tm.tm_year + 1900;
-    f[1] = (unsigned)tm.tm_mon + 1;
-    f[2] = (unsigned)tm.tm_mday;
-    f[3] = (unsigned)tm.tm_hour;
-    f[4] = (unsigned)tm.tm_min;
-    f[5] = (unsigned)tm.tm_sec;
+    gmtime_r(&value, &tm);
+    t->dwYear = (uint32_t)tm.tm_year + 1900;
+    t->dwMonth = (uint32_t)tm.tm_mon + 1;
+    t->dwDay = (uint32_t)tm.tm_mday;
+    t->dwHour = (uint32_t)tm.tm_hour;
+    t->dwMinute = (uint32_t)tm.tm_min;
+    t->dwSecond = (uint32_t)tm.tm_sec;
 }
 
 /* ---- record search: one file per whole hour overlapping the span, clipped to it ---- */
@@ -75,9 +81,9 @@ static int search_next(search_t *s, time_t *from, time_t *to, char *name, size_t
     *to = hour_end < s->stop ? hour_end : s->stop;
     s->next = *to;
 
-    unsigned f[6];
-    from_time(*from - (*from % 3600), f);
-    snprintf(name, name_len, "ch%02d_%04u%02u%02u_%02u0000.mp4", s->channel, f[0], f[1], f[2], f[3]);
+    calendar_time hour;
+    set_calendar(&hour, *from - (*from % 3600));
+    snprintf(name, name_len, "ch%02d_%04u%02u%02u_%02u0000.mp4", s->channel, hour.dwYear, hour.dwMonth, hour.dwDay, hour.dwHour);
     *size = (unsigned)(*to - *from) * BYTES_PER_SECOND;
     return 1;
 }
