@@ -552,7 +552,7 @@ namespace HikvisionDVRViewer
                         var managerField = typeof(MainWindow).GetField("_dvrManager", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
                         if (managerField != null)
                         {
-                            var manager = managerField.GetValue(mainWindow) as DVRManager;
+                            dynamic manager = managerField.GetValue(mainWindow);
                             manager?.Cleanup();
                         }
                     }

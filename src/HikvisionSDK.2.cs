@@ -94,6 +94,14 @@ namespace HikvisionDVRViewer
             }
         }
 
+        // GERÇEK ZAMANLI İZLEME (V40 - EN GÜNCEL)
+        [DllImport("HCNetSDK.dll", EntryPoint = "NET_DVR_RealPlay_V40")]
+        public static extern int NET_DVR_RealPlay_V40(
+            int lUserID,
+            ref NET_DVR_PREVIEWINFO lpPreviewInfo,
+            RealDataCallBack_V30 fRealDataCallBack_V30,
+            IntPtr pUser);
+
         // ========== HATA MESAJLARI ==========
 
         public static string GetErrorMessage(uint errorCode)

@@ -132,12 +132,13 @@ public partial class MainWindow : Window
                 {
                     // Read the SDK error right after the failed call, before any other SDK call
                     // can replace it.
-                    uint error = HikvisionSDK.NET_DVR_GetLastError();
+                    bool isDahua = _dvrManager is DahuaDVRManager;
+                    uint error = isDahua ? DahuaSDK.CLIENT_GetLastError() : HikvisionSDK.NET_DVR_GetLastError();
                     MessageBox.Show(
                         $"❌ Kayıt oynatma başarısız!\n\n" +
                         $"📹 Kanal: {selectedChannelNumber}\n" +
                         $"⚠️ Hata Kodu: {error}\n" +
-                        $"📝 Açıklama: {HikvisionSDK.GetErrorMessage(error)}",
+                        $"📝 Açıklama: {(isDahua ? DahuaSDK.GetErrorMessage(error) : HikvisionSDK.GetErrorMessage(error))}",
                         "Oynatma Hatası", MessageBoxButton.OK, MessageBoxImage.Error);
                     lblStatus.Text = $"❌ Oynatma başarısız - Kanal {selectedChannelNumber}";
                 }

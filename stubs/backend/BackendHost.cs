@@ -2,7 +2,7 @@
 // It relays for real what the desktop calls and listens for:
 //   - SignalR hub /alarmHub: desktops register into their store's group; a phone client (or a test)
 //     registers as a mobile of a store and drives that store's desktops as the phone app does
-//     (schedules, start/stop AI alarm, RTSP proxy data both ways, MobileDisconnected on close).
+//     (schedules, start/stop AI alarm, stream requests, RTSP proxy data both ways, MobileDisconnected on close).
 //   - Alarm uploads (/api/alarm/photo, /api/fcm/send-alarm, /api/alarm) are kept in memory and
 //     listed back at GET /api/alarms.
 //   - Licence endpoints always refuse: no code is ever accepted.
@@ -95,6 +95,8 @@ public class AlarmHub(MobileRegistry mobiles) : Hub
     public Task StartAiAlarmNow(string json) => ToDesktops("StartAiAlarmNow", json);
     public Task StopAiAlarmNow(string json) => ToDesktops("StopAiAlarmNow", json);
 
+    public Task StartWebRtcStream(int cameraId) =>
+        ToDesktops("StartWebRtcStream", new { cameraId, mobileConnectionId = Context.ConnectionId });
     public Task StartRtspProxy(int cameraId) =>
         ToDesktops("StartRtspProxy", new { cameraId, mobileConnectionId = Context.ConnectionId });
     public Task RtspDataFromMobile(int cameraId, string data) =>

@@ -27,10 +27,12 @@ public class SignalRLinkTests : IClassFixture<BackendFixture>
         var schedule = new TaskCompletionSource<AlarmScheduleData>(TaskCreationOptions.RunContinuationsAsynchronously);
         var start = new TaskCompletionSource<StartAlarmCommandData>(TaskCreationOptions.RunContinuationsAsynchronously);
         var stop = new TaskCompletionSource<StopAlarmCommandData>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var stream = new TaskCompletionSource<WebRtcStreamRequest>(TaskCreationOptions.RunContinuationsAsynchronously);
         var desktop = await ConnectDesktopAsync("5");
         desktop.OnScheduleReceived += (_, s) => schedule.TrySetResult(s);
         desktop.OnStartCommandReceived += (_, c) => start.TrySetResult(c);
         desktop.OnStopCommandReceived += (_, c) => stop.TrySetResult(c);
+        desktop.OnStreamRequested += (_, r) => stream.TrySetResult(r);
         Assert.True(desktop.IsConnected);
 
         await using var mobile = await _backend.ConnectMobileAsync("5");
@@ -49,6 +51,10 @@ public class SignalRLinkTests : IClassFixture<BackendFixture>
 
         await mobile.InvokeAsync("StopAiAlarmNow", "{}");
         await stop.Task.WaitAsync(BackendFixture.Timeout);
+
+        await mobile.InvokeAsync("StartWebRtcStream", 3);
+        var r = await stream.Task.WaitAsync(BackendFixture.Timeout);
+        Assert.Equal((3, mobile.ConnectionId), (r.CameraId, r.MobileConnectionId));
 
         await desktop.DisconnectAsync();
         Assert.False(desktop.IsConnected);
