@@ -17,7 +17,7 @@ namespace HikvisionDVRViewer
         private readonly string _apiUrl;
         private readonly string _fcmAlarmUrl;
 
-        public AlarmPhotoSender(string baseUrl = "http://203.0.113.10:7285")
+        public AlarmPhotoSender(string baseUrl = "https://203.0.113.10:7285")
         {
             _baseUrl = baseUrl;
             _apiUrl = baseUrl + "/api/alarm/photo";

@@ -8,6 +8,6 @@ namespace HikvisionDVRViewer
     public static class BackendConfig
     {
         public static readonly string BaseUrl =
-            (Environment.GetEnvironmentVariable("DVR_BACKEND_URL") is { Length: > 0 } url ? url : "http://203.0.113.10:7285").TrimEnd('/');
+            (Environment.GetEnvironmentVariable("DVR_BACKEND_URL") is { Length: > 0 } url ? url : "https://203.0.113.10:7285").TrimEnd('/');
     }
 }

@@ -143,8 +143,8 @@ namespace HikvisionDVRViewer
 
                 // İçeriği temizle ve yeni VideoView ekle
                 videoContainer.Children.Clear();
-                // Clearing also removes the placeholder TextBlock from the grid, so DisconnectRtsp
-                // can later make it visible without it being shown again.
+                // Gizli placeholder geri eklenir; DisconnectRtsp görünür yapınca yeniden gösterilir
+                videoContainer.Children.Add(txtPlaceholder);
                 videoContainer.Children.Add(_videoView);
 
                 // MediaPlayer oluştur
@@ -159,7 +159,8 @@ namespace HikvisionDVRViewer
                 _videoView.MediaPlayer = _mediaPlayer;
 
                 // Media oluştur ve RTSP stream'i başlat
-                var media = new Media(_libVLC, rtspUrl, FromType.FromLocation);
+                // MediaPlayer kendi referansını tutar; bu nesne bağlantıdan sonra bırakılır
+                using var media = new Media(_libVLC, rtspUrl, FromType.FromLocation);
                 
                 // Media seçenekleri
                 media.AddOption(":network-caching=300");

@@ -154,6 +154,7 @@ namespace HikvisionDVRViewer
                     .WithUrl($"{_hubUrl}?deviceId={Uri.EscapeDataString(_deviceId)}&machineName={Uri.EscapeDataString(_machineName)}&osVersion={Uri.EscapeDataString(_osVersion)}")
                     .WithAutomaticReconnect(new[] { TimeSpan.Zero, TimeSpan.FromSeconds(2), TimeSpan.FromSeconds(5), TimeSpan.FromSeconds(10) })
                     .Build();
+                var connection = _connection;
 
                 _connection.Reconnecting += _ =>
                 {
@@ -200,8 +201,8 @@ namespace HikvisionDVRViewer
                     {
                         // The loop runs on a background task so the Closed handler returns at
                         // once; it keeps retrying every 5 seconds with no upper limit until a
-                        // start succeeds or DisconnectAsync clears _autoReconnectEnabled or sets
-                        // _isDisposed.
+                        // start succeeds, DisconnectAsync clears _autoReconnectEnabled or sets
+                        // _isDisposed, or ConnectAsync replaces this connection.
                         _ = Task.Run(async () =>
                         {
                             while (!_isDisposed && _autoReconnectEnabled)
@@ -209,6 +210,8 @@ namespace HikvisionDVRViewer
                                 try
                                 {
                                     await Task.Delay(TimeSpan.FromSeconds(5));
+                                    // ConnectAsync yeni bir bağlantı kurduysa bu eski bağlantının döngüsü biter
+                                    if (connection != _connection) break;
                                     
                                     Console.WriteLine("🔄 Sunucuya yeniden bağlanılıyor...");
                                     await _connection.StartAsync();

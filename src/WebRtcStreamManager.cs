@@ -115,7 +115,8 @@ namespace HikvisionDVRViewer
             // This prevents orphaned read-loops when mobile reconnects.
             var key = $"{cameraId}_{mobileConnectionId}";
             // Removing first means the old pump's finally finds nothing or a later entry under
-            // this key; the 100 ms delay is a fixed wait, not a guarantee the old loop has exited.
+            // this key, which it leaves in place; the 100 ms delay is a fixed wait, not a
+            // guarantee the old loop has exited.
             if (_sessions.TryRemove(key, out var existing))
             {
                 existing.IsActive = false;
@@ -149,12 +150,12 @@ namespace HikvisionDVRViewer
                 // Only the first 32 KB read buffer size is set here; NoDelay keeps small RTSP
                 // replies from being held back by Nagle.
                 var tcpClient = new TcpClient { NoDelay = true, ReceiveBufferSize = ReadBufferSize };
+                session.DvrTcpClient = tcpClient;
                 using var ct = CancellationTokenSource.CreateLinkedTokenSource(session.Cts.Token);
                 // Connect is abandoned after 5 s or when the session is cancelled, whichever comes
                 // first.
                 ct.CancelAfter(TimeSpan.FromSeconds(5));
                 await tcpClient.ConnectAsync(target.Ip, target.Port, ct.Token);
-                session.DvrTcpClient = tcpClient;
                 session.DvrConnected = true;
 
                 // Incremented only after a successful connect, matching the single decrement in
@@ -168,9 +169,9 @@ namespace HikvisionDVRViewer
             catch (Exception)
             {
                 session.IsActive = false;
-                // A TcpClient created before a failed connect is not stored on the session and is
-                // not closed here.
-                _sessions.TryRemove(key, out _);
+                // The client is closed; the entry is removed only if it is still this session
+                try { session.DvrTcpClient?.Close(); } catch { }
+                _sessions.TryRemove(new KeyValuePair<string, ProxySession>(key, session));
             }
         }
 
@@ -205,7 +206,19 @@ namespace HikvisionDVRViewer
                        session.IsActive && session.DvrTcpClient.Connected)
                 {
                     int bytesRead;
-                    try { bytesRead = await stream.ReadAsync(buf, 0, buf.Length, ct); }
+                    var read = stream.ReadAsync(buf, 0, buf.Length, ct);
+                    // If the DVR goes quiet, pending data is sent after 50 ms, not on the next read
+                    if (accumulator.Length > 0 && _signalRClient != null &&
+                        await Task.WhenAny(read, Task.Delay(FlushIntervalMs)) != read)
+                    {
+                        var pending = accumulator.ToArray();
+                        accumulator.SetLength(0);
+                        accumulator.Position = 0;
+                        flushWatch = Stopwatch.GetTimestamp();
+                        await _signalRClient.SendRtspDataToMobileAsync(
+                            session.MobileConnectionId, session.CameraId, pending);
+                    }
+                    try { bytesRead = await read; }
                     catch (OperationCanceledException) { break; }
                     catch (IOException) { break; }
 
@@ -245,8 +258,8 @@ namespace HikvisionDVRViewer
                         var elapsedMs = (Stopwatch.GetTimestamp() - flushWatch)
                                         * 1000.0 / Stopwatch.Frequency;
 
-                        // The timer is only checked after a read, so a quiet DVR can leave up to
-                        // 32 KB pending with nothing sent until the next read or loop exit.
+                        // Checked after each read; data still pending when the DVR goes quiet is
+                        // sent by the wait before the next read.
                         if ((accumulator.Length >= FlushSizeBytes ||
                              elapsedMs >= FlushIntervalMs) &&
                             accumulator.Length > 0 &&
@@ -284,9 +297,9 @@ namespace HikvisionDVRViewer
                 session.IsActive = false;
                 MultiCameraYoloDetector.DecrementMobileStreams();
                 var key = $"{session.CameraId}_{session.MobileConnectionId}";
-                // Removes by key, so if a new session for the same camera and mobile has replaced
-                // this one, that newer session is removed from the map too.
-                _sessions.TryRemove(key, out _);
+                // Removes only this session, so a newer session stored under the same key for
+                // the same camera and mobile stays in the map.
+                _sessions.TryRemove(new KeyValuePair<string, ProxySession>(key, session));
                 try { session.DvrTcpClient?.Close(); } catch { }
             }
         }

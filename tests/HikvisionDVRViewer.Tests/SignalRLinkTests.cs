@@ -91,6 +91,15 @@ public class SignalRLinkTests : IClassFixture<BackendFixture>
                 await stream.ReadExactlyAsync(got).AsTask().WaitAsync(BackendFixture.Timeout);
                 Assert.Equal(request, got);
 
+                // El sıkışmadan sonra iki parça gelen yanıt, DVR susunca da mobile ulaşır
+                await Task.Delay(TimeSpan.FromSeconds(3.2));
+                var options = Encoding.ASCII.GetBytes("RTSP/1.0 200 OK\r\nCSeq: 2\r\n");
+                var rest = Encoding.ASCII.GetBytes("Public: OPTIONS, DESCRIBE\r\n\r\n");
+                await stream.WriteAsync(options);
+                await Task.Delay(15);
+                await stream.WriteAsync(rest);
+                Assert.Equal(options.Concat(rest), await ReadAsync(toMobile.Reader, options.Length + rest.Length));
+
                 await mobile.InvokeAsync("StopRtspProxy", 3);
                 await AssertClosedAsync(stream);
             }
