@@ -204,7 +204,7 @@ namespace HikvisionDVRViewer
                 {
                     foreach (var user in userList.Users)
                     {
-                        if (user.Email.Equals(email, StringComparison.OrdinalIgnoreCase))
+                        if (string.Equals(user.Email, email, StringComparison.OrdinalIgnoreCase))
                             return true;
                     }
                 }
@@ -227,9 +227,9 @@ namespace HikvisionDVRViewer
                 {
                     foreach (var user in userList.Users)
                     {
-                        if (user.Email.Equals(email, StringComparison.OrdinalIgnoreCase))
+                        if (string.Equals(user.Email, email, StringComparison.OrdinalIgnoreCase))
                         {
-                            user.Password = newPassword;
+                            user.Password = PasswordHasher.Hash(newPassword);
                             SecureJsonHelper.Save(UsersFilePath, userList);
                             return true;
                         }
@@ -250,7 +250,7 @@ namespace HikvisionDVRViewer
             try
             {
                 // E-posta mesajı oluştur
-                MailMessage mail = new MailMessage();
+                using MailMessage mail = new MailMessage();
                 mail.From = new MailAddress(SENDER_EMAIL, "MelriFen");
                 mail.To.Add(toEmail);
                 mail.Subject = "🔐 Şifre Sıfırlama - Doğrulama Kodu";
@@ -317,7 +317,7 @@ namespace HikvisionDVRViewer
                 ";
 
                 // SMTP istemcisi oluştur
-                SmtpClient smtp = new SmtpClient(SMTP_HOST, SMTP_PORT)
+                using SmtpClient smtp = new SmtpClient(SMTP_HOST, SMTP_PORT)
                 {
                     Credentials = new NetworkCredential(SENDER_EMAIL, SENDER_PASSWORD),
                     EnableSsl = true,

@@ -202,11 +202,17 @@ namespace HikvisionDVRViewer
                 {
                     foreach (var user in users.Users)
                     {
-                        // Kullanıcı adı VEYA Email eşleşmesi ve şifre eşleşmesi
-                        if ((user.Username.Equals(usernameOrEmail, StringComparison.OrdinalIgnoreCase) ||
-                             user.Email.Equals(usernameOrEmail, StringComparison.OrdinalIgnoreCase)) &&
-                             user.Password == password)
+                        // Kullanıcı adı VEYA Email eşleşmesi ve şifre özeti eşleşmesi
+                        if ((string.Equals(user.Username, usernameOrEmail, StringComparison.OrdinalIgnoreCase) ||
+                             string.Equals(user.Email, usernameOrEmail, StringComparison.OrdinalIgnoreCase)) &&
+                             PasswordHasher.Verify(password, user.Password))
                         {
+                            // Düz metin kalmış eski şifre, ilk girişte özetiyle değiştirilir
+                            if (!PasswordHasher.IsHashed(user.Password))
+                            {
+                                user.Password = PasswordHasher.Hash(password);
+                                try { SecureJsonHelper.Save(UsersFilePath, users); } catch { }
+                            }
                             return true;
                         }
                     }

@@ -127,7 +127,7 @@ namespace HikvisionDVRViewer
         {
             try
             {
-                MailMessage mail = new MailMessage();
+                using MailMessage mail = new MailMessage();
                 mail.From = new MailAddress(SENDER_EMAIL, "Safe Alarm AI");
                 mail.To.Add(toEmail);
                 mail.Subject = "🎉 Hoş Geldiniz - Safe Alarm AI Doğrulama";
@@ -183,7 +183,7 @@ namespace HikvisionDVRViewer
 
                 mail.Body = htmlBody;
 
-                SmtpClient smtp = new SmtpClient(SMTP_HOST, SMTP_PORT);
+                using SmtpClient smtp = new SmtpClient(SMTP_HOST, SMTP_PORT);
                 smtp.Credentials = new NetworkCredential(SENDER_EMAIL, SENDER_PASSWORD);
                 smtp.EnableSsl = true;
                 smtp.Timeout = 30000;
@@ -215,7 +215,7 @@ namespace HikvisionDVRViewer
                 {
                     foreach (User user in userList.Users)
                     {
-                        if (user.Email.Equals(email, StringComparison.OrdinalIgnoreCase))
+                        if (string.Equals(user.Email, email, StringComparison.OrdinalIgnoreCase))
                             return true;
                     }
                 }
@@ -334,7 +334,7 @@ namespace HikvisionDVRViewer
                     FullName = email.Split('@')[0],
                     Username = email,
                     Email = email,
-                    Password = password,
+                    Password = PasswordHasher.Hash(password),
                     Country = country,
                     Phone = "",
                     CreatedDate = DateTime.Now
