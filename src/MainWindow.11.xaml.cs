@@ -421,9 +421,10 @@ namespace HikvisionDVRViewer
             if (panel.Width <= 0 || panel.Height <= 0)
                 return null;
 
+            Bitmap bitmap = null;
             try
             {
-                var bitmap = new Bitmap(panel.Width, panel.Height);
+                bitmap = new Bitmap(panel.Width, panel.Height);
                 // Panel'in ekrandaki konumunu kullan
                 Point loc = panel.PointToScreen(Point.Empty);
                 using (var g = Graphics.FromImage(bitmap))
@@ -434,6 +435,7 @@ namespace HikvisionDVRViewer
             }
             catch
             {
+                bitmap?.Dispose();
                 return null;
             }
         }

@@ -23,6 +23,11 @@ namespace HikvisionDVRViewer
                 // is set only after the file write succeeds.
                 SaveStartupConfig(tag);
                 UpdateDefaultCheckmarks();
+                if (_defaultStartupView != tag)
+                {
+                    MessageBox.Show("❌ Varsayılan başlangıç görünümü kaydedilemedi.", "Hata", MessageBoxButton.OK, MessageBoxImage.Error);
+                    return;
+                }
                 MessageBox.Show($"✅ Varsayılan başlangıç görünümü {tag} kamera olarak ayarlandı.\n" +
                                 "Uygulamayı bir sonraki açışınızda bu görünümle başlayacak.",
                                 "Ayarlar Kaydedildi", MessageBoxButton.OK, MessageBoxImage.Information);
@@ -55,8 +60,7 @@ namespace HikvisionDVRViewer
             try
             {
                 // If the write fails the in-memory default is left unchanged, so the checkmarks
-                // and message still reflect the old value even though the message reports the new
-                // one.
+                // still reflect the old value and the caller reports the failure.
                 System.IO.File.WriteAllText(CONFIG_FILE, count.ToString());
                 _defaultStartupView = count;
             }

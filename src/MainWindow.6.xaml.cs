@@ -78,7 +78,16 @@ namespace HikvisionDVRViewer
                                 
                                 Dispatcher.Invoke(() => DrawTimeline());
                             }
-                            catch { }
+                            catch (Exception ex)
+                            {
+                                // Önceki kanalın segmentleri gösterilmez, hata durum çubuğunda bildirilir
+                                Dispatcher.Invoke(() =>
+                                {
+                                    _recordingSegments = null;
+                                    DrawTimeline();
+                                    lblStatus.Text = $"⚠️ Kanal {channelNumber} kayıt listesi alınamadı: {ex.Message}";
+                                });
+                            }
                         });
                     }
                     else

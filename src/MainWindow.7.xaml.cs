@@ -319,9 +319,8 @@ public partial class MainWindow : Window
             };
             timelineCanvas.Children.Add(line);
 
-            // Each label advances 30 minutes per tick, while x spreads the ticks over the whole
-            // width.
-            DateTime time = _playbackStartTime.AddMinutes(i * 30);
+            // Each label shows the time at its tick, spread over the whole range like x.
+            DateTime time = _playbackStartTime + totalDuration * (i / (double)intervalCount);
             var label = new System.Windows.Controls.TextBlock
             {
                 Text = time.ToString("HH:mm"),

@@ -279,6 +279,9 @@ namespace HikvisionDVRViewer
                     return;
                 }
 
+                // Arka planda hâlâ başlatılan önceki detector bırakılır; olayları iki kez gelmez
+                if (_multiCameraDetector != null) StopMotionDetection();
+
                 // Status güncelle
                 lblStatus.Text = "🤖 AI Alarm sistemi başlatılıyor (Otomatik)...";
 
@@ -329,7 +332,8 @@ namespace HikvisionDVRViewer
                     // finishes.
                     Task.Run(() =>
                     {
-                    _multiCameraDetector.StartAll();
+                    try { _multiCameraDetector.StartAll(); }
+                    catch (Exception ex) { Dispatcher.Invoke(() => { StopMotionDetection(); lblStatus.Text = $"❌ AI Alarm başlatılamadı: {ex.Message}"; }); return; }
 
                     // Dispatcher.Invoke is needed because the labels, the button and the state
                     // fields belong to the UI thread.
@@ -408,9 +412,10 @@ namespace HikvisionDVRViewer
                 // Tüm kameralerde AI Alarm'ı başlat
                 Task.Run(() =>
                 {
-                    // An exception thrown inside this task is not caught by the surrounding catch,
-                    // which only covers the synchronous part.
-                    _multiCameraDetector.StartAll();
+                    // The surrounding catch covers only the synchronous part, so a failed start is
+                    // handled here: the detector is released and the user is told.
+                    try { _multiCameraDetector.StartAll(); }
+                    catch (Exception ex) { Dispatcher.Invoke(() => { StopMotionDetection(); lblStatus.Text = $"❌ AI Alarm başlatılamadı: {ex.Message}"; }); return; }
 
                     Dispatcher.Invoke(() =>
                     {
@@ -645,15 +650,17 @@ namespace HikvisionDVRViewer
                 var json = JsonSerializer.Serialize(alarmData);
                 var content = new StringContent(json, Encoding.UTF8, "application/json");
 
-                // The response status is not checked. A non-success reply and a thrown error are
-                // both dropped silently.
+                // A non-success reply and a thrown error are both logged.
                 var response = await _httpClient.PostAsync(
                     $"{API_BASE_URL}/api/alarm",
                     content
                 );
+                if (!response.IsSuccessStatusCode)
+                    Console.WriteLine($"⚠️ Alarm API hatası: Kanal {channel} - {(int)response.StatusCode}");
             }
             catch (Exception ex)
             {
+                Console.WriteLine($"⚠️ Alarm API'ye gönderilemedi: Kanal {channel} - {ex.Message}");
             }
         }
 
@@ -662,9 +669,9 @@ namespace HikvisionDVRViewer
         /// </summary>
         private void OnObjectCrossedCameras(GlobalTrackedObject obj)
         {
-            // Unlike the per-camera alarm, a camera crossing shows a modal box. The calling thread
-            // waits until the user closes it.
-            Dispatcher.Invoke(() =>
+            // Unlike the per-camera alarm, a camera crossing shows a modal box. It is queued on the
+            // dispatcher, so the detector thread goes on without waiting for the user.
+            _ = Dispatcher.InvokeAsync(() =>
             {
                 try
                 {
@@ -840,10 +847,10 @@ namespace HikvisionDVRViewer
                           ?? (FindName("btnToggleAIAlarm") as Button)
                           ?? (FindName("BtnToggleAIAlarm") as Button);
 
-            if (btn != null)
+            if (btn != null && _multiCameraDetector != null)
             {
                 // The button is switched to its running look right away, before the background
-                // StartAll confirms, and even if startup returned early.
+                // StartAll confirms, but only if startup got as far as creating the detector.
                 btn.Content = "AI Alarm Durdur";
                 btn.Background = new SolidColorBrush(Color.FromRgb(244, 67, 54)); // Kırmızı
                 btn.Foreground = Brushes.White;

@@ -133,6 +133,10 @@ namespace HikvisionDVRViewer
                         }
                     }
 
+                    // Eski zamanlayıcının çalışan alarmı önce durdurulur; kapattığı kameralar
+                    // kendi listesiyle geri açılır
+                    if (_isAlarmRunningFromSchedule) StopAiAlarmScheduled();
+
                     _activeSchedule = schedule;
 
                     // İlk kez hemen kontrol et
@@ -177,8 +181,9 @@ namespace HikvisionDVRViewer
                         });
                     });
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    lblStatus.Text = $"❌ Zamanlayıcı işlenemedi: {ex.Message}";
                 }
             });
         }
@@ -225,11 +230,13 @@ namespace HikvisionDVRViewer
                         BtnStartLiveView_Click(null, null);
                         lblStatus.Text = $"⏳ Kameralar kapatıldı, alarm 8 sn sonra başlıyor...";
 
+                        var camerasToRestore = _mobileCamerasToRestore;
                         _ = Task.Delay(TimeSpan.FromSeconds(8)).ContinueWith(_ =>
                         {
                             Dispatcher.Invoke(() =>
                             {
-                                _StartMobileAlarm(command);
+                                // Bu arada durdurma komutu listeyi boşalttıysa alarm başlatılmaz
+                                if (camerasToRestore.Count > 0) _StartMobileAlarm(command);
                             });
                         });
                     }
@@ -464,11 +471,15 @@ namespace HikvisionDVRViewer
                         _mainVideoGrid.Children.Add(overlay);
                         _roiOverlays[ch] = overlay;
 
-                        // Host boyut değiştiğinde ROI'yi tekrar çiz
-                        host.SizeChanged += (s, e2) =>
+                        // Host boyut değiştiğinde ROI'yi tekrar çiz; yerine yenisi çizilmiş overlay'in
+                        // işleyicisi kendini kaldırır
+                        SizeChangedEventHandler? redraw = null;
+                        redraw = (s, e2) =>
                         {
+                            if (_roiOverlays.GetValueOrDefault(ch) != overlay) { host.SizeChanged -= redraw; return; }
                             DrawRoiOnOverlay(overlay, roiPoints, host.ActualWidth, host.ActualHeight);
                         };
+                        host.SizeChanged += redraw;
 
                         // Anında çiz
                         DrawRoiOnOverlay(overlay, roiPoints, host.ActualWidth, host.ActualHeight);

@@ -17,7 +17,10 @@ namespace HikvisionDVRViewer
         private void CreateVideoGrid(int cameraCount)
         {
             // The old cells, rows, columns and panel map are all cleared, so the panel map holds
-            // only the cells built here.
+            // only the cells built here. The old hosts are disposed with their native panels.
+            foreach (var oldHost in _mainVideoGrid.Children.OfType<Border>().Select(b => b.Child).OfType<Grid>()
+                         .SelectMany(g => g.Children.OfType<WindowsFormsHost>()).ToList())
+                oldHost.Dispose();
             _mainVideoGrid.Children.Clear();
             _mainVideoGrid.RowDefinitions.Clear();
             _mainVideoGrid.ColumnDefinitions.Clear();
@@ -292,9 +295,9 @@ namespace HikvisionDVRViewer
                 catch (TaskCanceledException) { }
                 finally
                 {
-                    // The pause is always lifted, whether the change finished, was cancelled or
-                    // threw.
-                    DvrYoloBridge.SetGlobalPause(false);
+                    // The pause is lifted by the latest change only, whether it finished or threw;
+                    // a change cancelled by a newer one leaves it to that one.
+                    if (_viewChangeCts == cts) DvrYoloBridge.SetGlobalPause(false);
                 }
             }
         }

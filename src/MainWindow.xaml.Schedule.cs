@@ -306,6 +306,10 @@ namespace HikvisionDVRViewer
                             }
                         }
 
+                        // Eski zamanlayıcının çalışan alarmı önce durdurulur; kapattığı kameralar
+                        // kendi listesiyle geri açılır
+                        if (_isAlarmRunningFromSchedule) StopAiAlarmScheduled();
+
                         // The new schedule is assigned before CheckScheduledAlarms runs, so that
                         // check already evaluates it. This lets a window that is already in
                         // progress start the alarm right away.

@@ -570,6 +570,10 @@ namespace HikvisionDVRViewer
             // have to use that same numbering.
             int currentDay = (int)now.DayOfWeek;
             string currentTime = now.ToString("HH:mm");
+            // Gece yarısını geçen aralığın sabah kısmı önceki günün alarmına aittir
+            if (string.Compare(_activeSchedule.StartTime, _activeSchedule.EndTime) > 0 &&
+                string.Compare(currentTime, _activeSchedule.EndTime) <= 0)
+                currentDay = (currentDay + 6) % 7;
 
             // Bugün alarm günlerinde değilse, çalışıyorsa durdur
             if (!_activeSchedule.DaysOfWeek.Contains(currentDay))
