@@ -401,12 +401,12 @@ namespace HikvisionDVRViewer
                     var findData = new HikvisionSDK.NET_DVR_FINDDATA_V30();
                     int result = HikvisionSDK.NET_DVR_FindNextFile_V30(findHandle, out findData);
 
-                    if (result == 1002) // NET_DVR_ISFINDING
+                    if (result == HikvisionSDK.NET_DVR_ISFINDING)
                     {
                         Thread.Sleep(10);
                         continue;
                     }
-                    else if (result != 1000) // NET_DVR_FILE_SUCCESS
+                    else if (result != HikvisionSDK.NET_DVR_FILE_SUCCESS)
                     {
                         break;
                     }

@@ -44,7 +44,7 @@ namespace HikvisionDVRViewer
             }
             else
             {
-                _totalPages = (int)Math.Ceiling((double)64 / _camerasPerPage);
+                _totalPages = (int)Math.Ceiling((double)MAX_CHANNELS / _camerasPerPage);
             }
             
             // Sayfa indeksini geçerli aralıkta tut
