@@ -93,7 +93,7 @@ namespace HikvisionDVRViewer
                 
                 if (response.IsSuccessStatusCode)
                 {
-                    var result = await response.Content.ReadAsStringAsync();
+                    await response.Content.ReadAsStringAsync();
                     return true;
                 }
                 return false;
@@ -125,7 +125,7 @@ namespace HikvisionDVRViewer
                 
                 if (response.IsSuccessStatusCode)
                 {
-                    var result = await response.Content.ReadAsStringAsync();
+                    await response.Content.ReadAsStringAsync();
                 }
             }
             catch (Exception)

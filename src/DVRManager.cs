@@ -135,7 +135,6 @@ namespace HikvisionDVRViewer
 
             if (handle < 0)
             {
-                uint error = HikvisionSDK.NET_DVR_GetLastError();
                 return false;
             }
 
@@ -390,7 +389,6 @@ namespace HikvisionDVRViewer
 
                 if (findHandle < 0)
                 {
-                    uint error = HikvisionSDK.NET_DVR_GetLastError();
                     return recordList;
                 }
 

@@ -165,7 +165,6 @@ namespace HikvisionDVRViewer
 
             if (handle == 0)
             {
-                uint error = DahuaSDK.CLIENT_GetLastError();
                 return false;
             }
 
@@ -236,7 +235,6 @@ namespace HikvisionDVRViewer
 
             if (_playbackHandle == 0)
             {
-                uint error = DahuaSDK.CLIENT_GetLastError();
                 return false;
             }
 

@@ -17,7 +17,6 @@ using WpfBrushes = System.Windows.Media.Brushes;
 using DrawingImaging = System.Drawing.Imaging;
 using DrawingText = System.Drawing.Text;
 using WinFormsScreen = System.Windows.Forms.Screen;
-using DrawingImage = System.Windows.Controls.Image;
 using System.Collections.Concurrent;
 
 namespace HikvisionDVRViewer

@@ -39,7 +39,7 @@ namespace HikvisionDVRViewer
                     {
                         // The zoomed channel always plays on panel 1 with the third argument true,
                         // unlike the page grid.
-                        if (_dvrManager.StartLiveView((IntPtr)singlePanel.Handle, _zoomedChannel, true)) // Single view = high quality
+                        if (_dvrManager.StartLiveView(singlePanel.Handle, _zoomedChannel, true)) // Single view = high quality
                             _activeLiveChannels.Add(_zoomedChannel);
                     }
                     else
@@ -149,7 +149,7 @@ namespace HikvisionDVRViewer
                         {
                             // Only channels whose StartLiveView returns true are counted, so the
                             // status count can be lower than the page size.
-                            if (_dvrManager.StartLiveView((IntPtr)panel.Handle, ch, isZoomMode)) // Panel ID'ye göre kalite (zoom false)
+                            if (_dvrManager.StartLiveView(panel.Handle, ch, isZoomMode)) // Panel ID'ye göre kalite (zoom false)
                                 _activeLiveChannels.Add(ch);
                         }
                     }

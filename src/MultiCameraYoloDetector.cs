@@ -187,8 +187,7 @@ namespace HikvisionDVRViewer
             var cts = new CancellationTokenSource();
             _channelTokens[channel] = cts;
 
-            int capturedChannel = channel; // closure için value tip kopyası
-            var task = Task.Run(() => CameraLoop(capturedChannel, panel, cts.Token));
+            var task = Task.Run(() => CameraLoop(channel, panel, cts.Token));
             _channelTasks[channel] = task;
         }
 
