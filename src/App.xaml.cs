@@ -20,7 +20,7 @@ namespace HikvisionDVRViewer
         private const string PipeName = "MelriFen_BringToFront_Pipe";
         private System.Threading.CancellationTokenSource _pipeCts = null;
 
-        // ✅ PRODUCTION YOLU - AppData (%APPDATA%/SafeAlarmAI, DvrSettingsManager ile aynı klasör)
+        // AppData (%APPDATA%/SafeAlarmAI, DvrSettingsManager ile aynı klasör)
         private static readonly string AppDataFolder = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
             "SafeAlarmAI");

@@ -272,8 +272,8 @@ namespace HikvisionDVRViewer
                         // Tekli görünüm bilgisi ekle
                         schedule.IsSingleCamera = _isSingleViewMode && _zoomedChannel > 0;
                         schedule.SelectedCameraId = _isSingleViewMode ? _zoomedChannel : (int?)null;
-                        schedule.Source = "Masaüstü"; // 🆕 Direkt desktop'ta oluşturuldu
-                        schedule.CreatedAt = DateTime.Now; // 🆕 Oluşturulma zamanı
+                        schedule.Source = "Masaüstü"; // Direkt desktop'ta oluşturuldu
+                        schedule.CreatedAt = DateTime.Now; // Oluşturulma zamanı
 
                         // ⚠️ ÖNEMLİ: Mevcut bir zamanlayıcı varsa bildirim göster
                         if (_activeSchedule != null)

@@ -17,7 +17,7 @@ namespace HikvisionDVRViewer
         public int Number { get; set; }
         public string Name { get; set; }
     }
-    // ==================== MULTI-CAMERA YOLO DETECTOR (YENİDEN TASARLANMIŞ +HAREKET FİLTRESİ) ====================
+    // ==================== MULTI-CAMERA YOLO DETECTOR (HAREKET FİLTRELİ) ====================
     public partial class MultiCameraYoloDetector : IDisposable
     {
         #region Fields & Properties
@@ -219,7 +219,7 @@ namespace HikvisionDVRViewer
         }
         #endregion
 
-        #region Asynchronous Camera Processing (Refactored)
+        #region Asynchronous Camera Processing
         private void CameraLoop(int channel, Panel panel, CancellationToken token)
         {
             var tracks = new Dictionary<int, ChannelTrack>();
